@@ -25,7 +25,11 @@ namespace System.ServiceProcess
 			{
 				if (!File.Exists(statusFile))
 					throw new InvalidOperationException("Service is not installed: " + statusFile);
-				return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), File.ReadAllText(statusFile).Trim());
+				string status;
+				// A file that is being written reads empty for a moment.
+				while ((status = File.ReadAllText(statusFile).Trim()) == "")
+					Thread.Sleep(50);
+				return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status);
 			}
 		}
 
