@@ -25,11 +25,16 @@ namespace System.ServiceProcess
 			{
 				if (!File.Exists(statusFile))
 					throw new InvalidOperationException("Service is not installed: " + statusFile);
-				string status;
-				// A file that is being written reads empty for a moment.
-				while ((status = File.ReadAllText(statusFile).Trim()) == "")
+				// The file may be open for writing, in this process too, and reads empty until written.
+				while (true)
+				{
+					string status;
+					using (StreamReader reader = new StreamReader(new FileStream(statusFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)))
+						status = reader.ReadToEnd().Trim();
+					if (status != "")
+						return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status);
 					Thread.Sleep(50);
-				return (ServiceControllerStatus)Enum.Parse(typeof(ServiceControllerStatus), status);
+				}
 			}
 		}
 
