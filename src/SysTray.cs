@@ -29,7 +29,6 @@ namespace WelsaRio
 
 		internal ArrayList IconImageList
 		{
-			get { return iconImageList; }
 			set { iconImageList = value; IconIndex = iconIndex; }
 		}
 
