@@ -73,10 +73,11 @@ namespace WelsaRio
 				// ReadWrite sharing lets other processes write to the same server log while this
 				// entry is appended.
 				FileStream fs = new FileStream(logFilePath, FileMode.Append, FileAccess.Write, FileShare.ReadWrite);
-				StreamWriter writer = new StreamWriter(fs, Encoding.UTF8);
-				writer.Write(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff") + " *** PLAYON SYS TRAY : " + message + "\n");
-				writer.Flush();
-				writer.Close();
+				using (StreamWriter writer = new StreamWriter(fs, Encoding.UTF8))
+				{
+					writer.Write(DateTime.Now.ToString("MM/dd/yyyy HH:mm:ss.fff") + " *** PLAYON SYS TRAY : " + message + "\n");
+					writer.Flush();
+				}
 			}
 			catch {}
 		}
@@ -103,12 +104,14 @@ namespace WelsaRio
 
 		private SysTray systemTray = null;
 		private MenuItem serverMenuItem = null;
+		private SynchronizationContext messageLoop = null;
 
 		internal PlayOn()
 		{
 			try
 			{
 				systemTray = new SysTray(new Form());
+				messageLoop = new WindowsFormsSynchronizationContext();
 				systemTray.ToolTipText = "PlayOn Media Server";
 
 				// create images from embedded resources
@@ -164,33 +167,29 @@ namespace WelsaRio
 					using (ServiceController sc = new ServiceController("ValnoTo Server"))
 					{
 						sc.Refresh();
-						serverMenuItem.Enabled = true;
+						messageLoop.Post(delegate { serverMenuItem.Enabled = true; }, null);
 
 						if (sc.Status == ServiceControllerStatus.Stopped)
 						{
-							systemTray.IconIndex = 0;
-							serverMenuItem.Text = "&Start PlayOn";
+							messageLoop.Post(delegate { systemTray.IconIndex = 0; serverMenuItem.Text = "&Start PlayOn"; }, null);
 							// WaitForStatus blocks with no timeout, so this thread sleeps until
 							// the service changes state; the menu text and icon update only once
 							// it returns and the loop re-reads the status.
 							sc.WaitForStatus(ServiceControllerStatus.Running);
-							systemTray.IconIndex = 1;
-							serverMenuItem.Text = "&Stop PlayOn";
+							messageLoop.Post(delegate { systemTray.IconIndex = 1; serverMenuItem.Text = "&Stop PlayOn"; }, null);
 						}
 						else if (sc.Status == ServiceControllerStatus.Running)
 						{
-							systemTray.IconIndex = 1;
-							serverMenuItem.Text = "&Stop PlayOn";
+							messageLoop.Post(delegate { systemTray.IconIndex = 1; serverMenuItem.Text = "&Stop PlayOn"; }, null);
 							sc.WaitForStatus(ServiceControllerStatus.Stopped);
-							systemTray.IconIndex = 0;
-							serverMenuItem.Text = "&Start PlayOn";
+							messageLoop.Post(delegate { systemTray.IconIndex = 0; serverMenuItem.Text = "&Start PlayOn"; }, null);
 						}
 						else
 						{
 							// Start and stop pending states show the stopped icon and are polled
 							// again every ten seconds until the service settles on Running or
 							// Stopped.
-							systemTray.IconIndex = 0;
+							messageLoop.Post(delegate { systemTray.IconIndex = 0; }, null);
 							Thread.Sleep(10000);
 						}
 					}
@@ -199,9 +198,7 @@ namespace WelsaRio
 				{
 					// Any failure, including a missing service, disables the start/stop item and
 					// retries every thirty seconds.
-					serverMenuItem.Text = "&Start PlayOn";
-					serverMenuItem.Enabled = false;
-					systemTray.IconIndex = 0;
+					messageLoop.Post(delegate { serverMenuItem.Text = "&Start PlayOn"; serverMenuItem.Enabled = false; systemTray.IconIndex = 0; }, null);
 					Thread.Sleep(30000);
 				}
 			}
@@ -218,18 +215,22 @@ namespace WelsaRio
 					if (sc.Status == ServiceControllerStatus.Running)
 					{
 						PlayOn.Log("Stopping server");
-						Process p = new Process();
-						p.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
-						p.StartInfo.Arguments = "/stop";
-						p.Start();
+						using (Process p = new Process())
+						{
+							p.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
+							p.StartInfo.Arguments = "/stop";
+							p.Start();
+						}
 					}
 					else if (sc.Status == ServiceControllerStatus.Stopped)
 					{
 						PlayOn.Log("Starting server");
-						Process p = new Process();
-						p.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
-						p.StartInfo.Arguments = "/start";
-						p.Start();
+						using (Process p = new Process())
+						{
+							p.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
+							p.StartInfo.Arguments = "/start";
+							p.Start();
+						}
 					}
 				}
 			}
@@ -243,9 +244,11 @@ namespace WelsaRio
 		{
 			try
 			{
-				Process settings = new Process();
-				settings.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
-				settings.Start();
+				using (Process settings = new Process())
+				{
+					settings.StartInfo.FileName = PlayOn.ApplicationDirectory + "SettingsManager.exe";
+					settings.Start();
+				}
 			}
 			catch {}
 		}

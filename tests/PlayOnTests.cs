@@ -26,6 +26,7 @@ namespace WelsaRio
 			{
 				Assert.True(DateTime.Now < deadline, "timed out");
 				Thread.Sleep(100);
+				Application.DoEvents();
 			}
 		}
 
